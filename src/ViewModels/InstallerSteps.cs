@@ -7,12 +7,12 @@ namespace TeltaNo.ViewModels;
 /// <summary>
 /// The progress and finished steps do not derive from this type.
 /// </summary>
-public abstract class InstallerStep { }
+public abstract class InstallerStep : ObservableObject { }
 
 /// <summary>
 /// Configures the configuration settings before performing an installation.
 /// </summary>
-public class InstallerStepConfig : InstallerStep
+public partial class InstallerStepConfig : InstallerStep
 {
     /// <summary>
     /// Resolved once, when the step is constructed.
@@ -20,10 +20,10 @@ public class InstallerStepConfig : InstallerStep
     public string DetectedRid { get; } = InstallerViewModel.ResolveCurrentSystemRid();
 
     /// <summary>
-    /// A plain property with no change notification, so a value set from code after binding does
-    /// not refresh the view.
+    /// Raises change notification, so a folder picked with Browse shows in the view at once.
     /// </summary>
-    public string InstallPath { get; set; } = InstallerViewModel.ResolveDefaultInstallPath();
+    [ObservableProperty]
+    private string _installPath = InstallerViewModel.ResolveDefaultInstallPath();
 
     /// <summary>
     /// Null until assigned after construction; the step does not create its own commands.

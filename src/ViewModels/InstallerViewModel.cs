@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace TeltaNo.ViewModels;
 
@@ -15,7 +20,24 @@ public partial class InstallerViewModel : ObservableObject
 
     public InstallerViewModel()
     {
-        _currentStep = new InstallerStepConfig();
+        var config = new InstallerStepConfig();
+        config.BrowseFolderCommand = new AsyncRelayCommand(() => BrowseFolderAsync(config));
+        _currentStep = config;
+    }
+
+    private static IClassicDesktopStyleApplicationLifetime? Desktop =>
+        Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+
+    /// <summary>
+    /// Opens the main window's folder picker; the folder picked becomes the install folder.
+    /// </summary>
+    private static async Task BrowseFolderAsync(InstallerStepConfig config)
+    {
+        if (Desktop?.MainWindow is not { } window)
+            return;
+        var folders = await window.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions());
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path)
+            config.InstallPath = path;
     }
 
     /// <summary>
