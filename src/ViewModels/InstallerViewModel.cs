@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
@@ -7,6 +10,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TeltaNo.Views;
 
 namespace TeltaNo.ViewModels;
 
@@ -15,6 +19,18 @@ namespace TeltaNo.ViewModels;
 /// </summary>
 public partial class InstallerViewModel : ObservableObject
 {
+    /// <summary>
+    /// Where the release server is looked for when TELTANO_DOWNLOAD_URL is unset: the stand-in in stubs/.
+    /// </summary>
+    private const string DefaultDownloadUrl = "http://127.0.0.1:5080";
+
+    /// <summary>
+    /// The inner width of the progress bar's track in the fixed 800 px window.
+    /// </summary>
+    private const double ProgressTrackWidth = 684;
+
+    private static readonly HttpClient Http = new();
+
     [ObservableProperty]
     private object _currentStep;
 
@@ -22,6 +38,7 @@ public partial class InstallerViewModel : ObservableObject
     {
         var config = new InstallerStepConfig();
         config.BrowseFolderCommand = new AsyncRelayCommand(() => BrowseFolderAsync(config));
+        config.StartInstallCommand = new AsyncRelayCommand(() => InstallAsync(config));
         _currentStep = config;
     }
 
@@ -38,6 +55,53 @@ public partial class InstallerViewModel : ObservableObject
         var folders = await window.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions());
         if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path)
             config.InstallPath = path;
+    }
+
+    /// <summary>
+    /// Downloads the release for the detected system, extracts it into the install folder and moves
+    /// on to the finished step; on a failure the progress step's status tells why.
+    /// </summary>
+    private async Task InstallAsync(InstallerStepConfig config)
+    {
+        var progress = new InstallerStepProgress { DetectedRid = config.DetectedRid, InstallPath = config.InstallPath };
+        CurrentStep = progress;
+        var archive = Path.GetTempFileName();
+        try
+        {
+            var url = Environment.GetEnvironmentVariable("TELTANO_DOWNLOAD_URL") ?? DefaultDownloadUrl;
+            progress.StatusText = TranslateExtension.Strings.GetString("StatusDownloading")!;
+            using (var response = await Http.GetAsync($"{url}/TeltaNo-{progress.DetectedRid}.zip", HttpCompletionOption.ResponseHeadersRead))
+            {
+                response.EnsureSuccessStatusCode();
+                var total = response.Content.Headers.ContentLength ?? 0;
+                await using var source = await response.Content.ReadAsStreamAsync();
+                await using var target = File.Create(archive);
+                var buffer = new byte[81920];
+                var clock = Stopwatch.StartNew();
+                long done = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read));
+                    done += read;
+                    var fraction = total > 0 ? (double)done / total : 0;
+                    progress.ProgressPercentageText = $"{fraction:0%}";
+                    progress.ProgressWidth = fraction * ProgressTrackWidth;
+                    progress.SpeedText = $"{done / 1e6 / clock.Elapsed.TotalSeconds:0.0} MB/s";
+                }
+            }
+            progress.StatusText = TranslateExtension.Strings.GetString("StatusExtracting")!;
+            await Task.Run(() => ZipFile.ExtractToDirectory(archive, progress.InstallPath, overwriteFiles: true));
+            CurrentStep = new InstallerStepFinished { InstallPath = progress.InstallPath };
+        }
+        catch (Exception e)
+        {
+            progress.StatusText = string.Format(TranslateExtension.Strings.GetString("StatusFailed")!, e.Message);
+        }
+        finally
+        {
+            File.Delete(archive);
+        }
     }
 
     /// <summary>
