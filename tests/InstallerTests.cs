@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -165,5 +166,33 @@ public class InstallerTests
         Assert.Same(progress, vm.CurrentStep);
         Assert.Contains("failed", progress.StatusText);
         Assert.Contains("404", progress.StatusText);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task FinishMakesShortcutAndLaunchesAppOnlyWhenTickedThenCloses(bool ticked)
+    {
+        var vm = (InstallerViewModel)OpenWindow().DataContext!;
+        using var server = ServeRelease(ReleaseArchive());
+        var progress = await InstallAsync(vm);
+        var desktop = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
+        var finished = (InstallerStepFinished)vm.CurrentStep;
+        finished.CreateDesktopShortcut = finished.LaunchOnClose = ticked;
+        var closed = false;
+        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Exit += (_, _) => closed = true;
+
+        finished.FinishCommand!.Execute(null);
+
+        var shortcut = Path.Combine(desktop, "TeltaNo.desktop");
+        var trace = Path.Combine(progress.InstallPath, "launched.log");
+        for (var i = 0; ticked && i < 50 && !File.Exists(trace); i++)
+            Thread.Sleep(100);
+        Assert.Equal(ticked, File.Exists(trace));
+        Assert.Equal(ticked, File.Exists(shortcut));
+        if (ticked)
+            Assert.Contains($"Exec=\"{Path.Combine(progress.InstallPath, "TeltaNo")}\"", File.ReadAllText(shortcut));
+        Assert.True(closed);
     }
 }

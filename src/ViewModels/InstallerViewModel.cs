@@ -92,7 +92,10 @@ public partial class InstallerViewModel : ObservableObject
             }
             progress.StatusText = TranslateExtension.Strings.GetString("StatusExtracting")!;
             await Task.Run(() => ZipFile.ExtractToDirectory(archive, progress.InstallPath, overwriteFiles: true));
-            CurrentStep = new InstallerStepFinished { InstallPath = progress.InstallPath };
+            var finished = new InstallerStepFinished { InstallPath = progress.InstallPath };
+            finished.FinishCommand = new RelayCommand(() => Finish(finished));
+            finished.ExitCommand = new RelayCommand(() => Desktop?.Shutdown());
+            CurrentStep = finished;
         }
         catch (Exception e)
         {
@@ -102,6 +105,36 @@ public partial class InstallerViewModel : ObservableObject
         {
             File.Delete(archive);
         }
+    }
+
+    /// <summary>
+    /// Creates the desktop shortcut and starts the installed app where the user ticked them, then
+    /// closes the installer.
+    /// </summary>
+    private static void Finish(InstallerStepFinished finished)
+    {
+        var executable = Path.Combine(finished.InstallPath, OperatingSystem.IsWindows() ? "TeltaNo.exe" : "TeltaNo");
+        if (finished.CreateDesktopShortcut)
+            CreateDesktopShortcut(executable);
+        if (finished.LaunchOnClose)
+            Process.Start(new ProcessStartInfo(executable) { WorkingDirectory = finished.InstallPath });
+        Desktop?.Shutdown();
+    }
+
+    /// <summary>
+    /// A shortcut in the plainest form each system opens: a .desktop entry on Linux, an internet
+    /// shortcut on Windows and a symbolic link on macOS.
+    /// </summary>
+    private static void CreateDesktopShortcut(string executable)
+    {
+        var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create);
+        if (OperatingSystem.IsWindows())
+            File.WriteAllText(Path.Combine(desktop, "TeltaNo.url"), $"[InternetShortcut]\r\nURL={new Uri(executable)}\r\n");
+        else if (OperatingSystem.IsMacOS())
+            File.CreateSymbolicLink(Path.Combine(desktop, "TeltaNo"), executable);
+        else
+            File.WriteAllText(Path.Combine(desktop, "TeltaNo.desktop"),
+                $"[Desktop Entry]\nType=Application\nName=TeltaNo\nExec=\"{executable}\"\nPath={Path.GetDirectoryName(executable)}\n");
     }
 
     /// <summary>
