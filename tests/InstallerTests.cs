@@ -16,7 +16,6 @@ using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using TeltaNo;
 using TeltaNo.ViewModels;
-using TeltaNo.Views;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TeltaNo.Tests.InstallerTests))]
